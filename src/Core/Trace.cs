@@ -1,0 +1,15 @@
+namespace RhinoOutline.Core;
+
+/// <summary>
+/// Turn policies for the tracing step.
+/// </summary>
+public enum TurnPolicy { Minority, Majority, Right, Black, White }
+
+public enum ShapeDetect
+{
+  /// <summary>
+  /// Ways of telling the shape from its surroundings.
+  /// </summary>
+  Auto, Transparency, Background, Dark, Shadows,
+  AI
+}
