@@ -117,7 +117,7 @@ namespace RhinoOutline
             outlines = ClipToCrop(outlines, outer[0], hole, cropPlane, doc.ModelAbsoluteTolerance);
           }
 
-          if (options.Output != OutputKind.Outlines)
+          if (options.Output != OutputKind.Outline)
           {
             var attr = new ObjectAttributes { LayerIndex = OutlineCommand.Layer(doc, "Outline Trace", Color.FromArgb(90, 90, 90)), Name = name + " trace" };
             attr.AddToGroup(doc.Groups.Add());
