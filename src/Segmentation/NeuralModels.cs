@@ -13,6 +13,15 @@ namespace RhinoOutline.Segmentation;
 /// </summary>
 public enum AIModel { Fast, Accurate, Best }
 
+/// <summary> A network file: its name on disk, where it is fetched from, its size and its SHA-256.</summary>
+internal sealed class ModelFile
+{
+  public string Name;
+  public string Url;
+  public long Bytes;
+  public string Sha256;
+}
+
 /// <summary> The network weights are too large for a package and run through ONNX Runtime; unless they
 /// were installed with the package, they are fetched once to %LOCALAPPDATA% and checksum-verified.</summary>
 internal static class NeuralModels
