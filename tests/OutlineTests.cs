@@ -14,13 +14,7 @@ namespace RhinoOutline.Tests
     // A 60 x 40 picture, black where ink is, white elsewhere, outlined at one pixel a unit.
     static OutlineEngine Outline(Func<int, int, bool> ink, double alpha, bool holes = true)
     {
-      var b = new byte[4 * 2400];
-      for (int i = 0; i < 2400; i++)
-      {
-        b[4 * i] = b[4 * i + 1] = b[4 * i + 2] = ink(i % 60, i / 60) ? (byte)0 : (byte)255;
-        b[4 * i + 3] = 255;
-      }
-      var e = new OutlineEngine(new RgbaImage(60, 40, b));
+      var e = new OutlineEngine(Session.Picture(60, 40, (x, y) => ink(x, y) ? 0x000000FFu : 0xFFFFFFFFu));
       var o = new OutlineOptions { Alpha = alpha };
       o.Core.KeepHoles = holes;
       OutlineCommand.Compute(e, o, Transform.Identity, 1, out _, out List<Curve> outline);

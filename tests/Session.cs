@@ -7,6 +7,7 @@ using System.Linq;
 using System.Text;
 using Rhino;
 using RhinoHost;
+using RhinoOutline.Core;
 
 // The stand-in's command line and the Console are shared, so tests run one at a time.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -27,6 +28,14 @@ public static class Session {
             Console.SetOut(console);
         }
         return output.ToString();
+    }
+
+    /// A width x height picture from a colour 0xRRGGBBAA per pixel.
+    public static RgbaImage Picture(int width, int height, Func<int, int, uint> colour) {
+        var b = new byte[4 * width * height];
+        for (int i = 0; i < width * height; i++)
+            for (int k = 0; k < 4; k++) b[4 * i + k] = (byte)(colour(i % width, i / width) >> (24 - 8 * k));
+        return new RgbaImage(width, height, b);
     }
 
     /// Writes a width x height PNG with the given pixels and resolution to a temporary file and returns its path.

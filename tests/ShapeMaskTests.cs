@@ -8,13 +8,7 @@ namespace RhinoOutline.Tests
   public class ShapeMaskTests
   {
     // An 8 x 8 picture from a colour 0xRRGGBBAA per pixel.
-    static RgbaImage Pic(Func<int, int, uint> colour, int w = 8, int h = 8)
-    {
-      var b = new byte[4 * w * h];
-      for (int i = 0; i < w * h; i++)
-        for (int k = 0; k < 4; k++) b[4 * i + k] = (byte)(colour(i % w, i / w) >> (24 - 8 * k));
-      return new RgbaImage(w, h, b);
-    }
+    static RgbaImage Pic(Func<int, int, uint> colour, int w = 8, int h = 8) => Session.Picture(w, h, colour);
 
     // A square with a tab reaching the left edge.
     static bool Sq(int x, int y) => x < 6 && y >= 2 && y < 6 && (x >= 2 || y == 3);

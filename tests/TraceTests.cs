@@ -12,13 +12,8 @@ namespace RhinoOutline.Tests
     {
       s = s ?? new OutlineSettings();
       s.Detect = ShapeDetect.Dark;
-      var b = new byte[4 * 576];
-      for (int i = 0; i < 576; i++)
-      {
-        b[4 * i] = b[4 * i + 1] = b[4 * i + 2] = ink(i % 24, i / 24) ? (byte)0 : (byte)255;
-        b[4 * i + 3] = 255;
-      }
-      return new PathTrace(new ShapeMask(new RgbaImage(24, 24, b), s), s);
+      var image = Session.Picture(24, 24, (x, y) => ink(x, y) ? 0x000000FFu : 0xFFFFFFFFu);
+      return new PathTrace(new ShapeMask(image, s), s);
     }
 
     // Signed area from the segment starts, after checking that each segment starts where the one before ends.
