@@ -117,6 +117,10 @@ namespace RhinoOutline.Tests
       Assert.Contains("OutlinePicture: cannot read \"" + Path.GetFileName(d) + "\" (", text);
       Assert.EndsWith("OutlinePicture: Nothing" + N, text);
       Assert.Equal(12, doc.Objects.Count());
+
+      // Output=Outline adds outlines and no trace.
+      Session.Run(doc, "OutlinePicture", "Output=Outline", "1");
+      Assert.Equal((5, 5), (On(doc, "Outline").Count, On(doc, "Outline Trace").Count));
     }
 
     [Fact]
