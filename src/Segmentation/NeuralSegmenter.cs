@@ -48,15 +48,15 @@ internal static class NeuralSegmenter
     var mean = model == AIModel.Accurate ? new float[] { 0.5f, 0.5f, 0.5f } : ImageNetMean;
     var std = model == AIModel.Accurate ? new float[] { 1f, 1f, 1f } : ImageNetStd;
 
-    var planar = Resize(image, side, side);
+    var pixels = Resize(image, side, side);
 
-    /// The fast network is fed the picture scaled by its own brightest value; the others by 1/255.
+    // The fast network is fed the picture scaled by its own brightest value; the others by 1/255.
     float scale = 1f / 255f;
     if (model == AIModel.Fast)
     {
       // Starting above zero keeps an all-black picture from dividing by zero.
       float max = 1e-6f;
-      foreach (float v in planar) max = Math.Max(max, v);
+      foreach (float v in pixels) max = Math.Max(max, v);
       scale = 1f / max;
     }
 
@@ -64,7 +64,7 @@ internal static class NeuralSegmenter
     var tensor = new float[3 * side * side];
     for (int i = 0; i < side * side; i++)
       for (int c = 0; c < 3; c++)
-        tensor[c * side * side + i] = (planar[3 * i + c] * scale - mean[c]) / std[c];
+        tensor[c * side * side + i] = (pixels[3 * i + c] * scale - mean[c]) / std[c];
 
     var session = Session(path);
     var input = new DenseTensor<float>(tensor, new[] { 1, 3, side, side });
@@ -116,17 +116,17 @@ internal static class NeuralSegmenter
     {
       int rw = (int)Math.Round(w * scale), rh = (int)Math.Round(h * scale);
       // The encoder takes HWC pixel values 0..255 at the scaled size, unnormalised.
-      var params_ = Resize(image, rw, rh);
+      var pixels = Resize(image, rw, rh);
 
       using (var result = Session(encoder).Run(new[]
       {
         NamedOnnxValue.CreateFromTensor("input_image",
-          new DenseTensor<float>(params_, new[] { rh, rw, 3 }))
+          new DenseTensor<float>(pixels, new[] { rh, rw, 3 }))
       }))
       {
         var tensor = result.First().AsTensor<float>();
         // Copies the output, since the results collection is disposed when the using block ends.
-        samEmbedding = new DenseTensor<float>(((IEnumerable<float>)tensor).ToArray(),
+        samEmbedding = new DenseTensor<float>(tensor.ToArray(),
           tensor.Dimensions.ToArray());
       }
       samImage = image;
@@ -145,7 +145,7 @@ internal static class NeuralSegmenter
       labels[i] = 1f;
     }
 
-    /// The padding point the decoder expects when no box is given: label -1 at (0, 0).
+    // The padding point the decoder expects when no box is given: label -1 at (0, 0).
     labels[n] = -1f;
 
     // The decoder gets no previous mask: has_mask_input 0 with an all-zero 256x256 mask_input.
@@ -175,8 +175,8 @@ internal static class NeuralSegmenter
       int plane = w * h;
       var buffer = masks.Buffer.Span;
 
-      /// A single click takes the largest candidate whose share of the image border is within 0.05 of
-      /// the least; with more points the decoder's iou score decides.
+      // A single click takes the largest candidate whose share of the image border is within 0.05 of
+      // the least; with more points the decoder's iou score decides.
       int best = 0;
       if (n == 1)
       {
@@ -213,7 +213,7 @@ internal static class NeuralSegmenter
         for (int k = 1; k < count; k++)
           if (iou[0, k] > iou[0, best]) best = k;
 
-      /// The candidates are returned smallest first, so index 0 is the tightest subject.
+      // The candidates are returned smallest first, so index 0 is the tightest subject.
       long[] areas = new long[count];
       for (int k = 0; k < count; k++) areas[k] = Area(buffer, k, plane);
       // OrderBy is stable, so equal areas keep their decoder order.
@@ -221,9 +221,9 @@ internal static class NeuralSegmenter
       var list = new List<byte[]>();
       foreach (var k in order)
       {
-        var candidate_ = new byte[plane];
-        for (int i = 0; i < plane; i++) candidate_[i] = buffer[k * plane + i] > 0 ? (byte)255 : (byte)0;
-        list.Add(candidate_);
+        var candidate = new byte[plane];
+        for (int i = 0; i < plane; i++) candidate[i] = buffer[k * plane + i] > 0 ? (byte)255 : (byte)0;
+        list.Add(candidate);
       }
       // Reports where the chosen candidate landed after sorting by area.
       pick = order.IndexOf(best);
@@ -231,14 +231,14 @@ internal static class NeuralSegmenter
     }
   }
 
-  static long Area(System.Span<float> m, int k, int plane)
+  static long Area(Span<float> m, int k, int plane)
   {
     long sum = 0;
     for (int i = 0; i < plane; i++) if (m[k * plane + i] > 0) sum++;
     return sum;
   }
 
-  /// <summary>Area resample (box filter) to planar-free RGB, each pixel composited over white by its
+  /// <summary>Area resample (box filter) to interleaved RGB, each pixel composited over white by its
   /// alpha. When upscaling, each target pixel takes the source pixel under its centre.</summary>
   static float[] Resize(RgbaImage image, int tw, int th)
   {
