@@ -28,8 +28,8 @@ namespace RhinoOutline {
             pick.SetCustomGeometryFilter((o, g, ci) => OutlinePictureCommand.TryGetFrame(doc, o, out _, out _));
             pick.SubObjectSelect = false;
             if (pick.Get() != GetResult.Object) return pick.CommandResult();
-            RhinoObject piece = pick.Object(0).Object();
-            if (!OutlinePictureCommand.TryGetFrame(doc, piece, out OutlinePictureCommand.PictureFrame frame, out string reason)) {
+            RhinoObject rhinoObject = pick.Object(0).Object();
+            if (!OutlinePictureCommand.TryGetFrame(doc, rhinoObject, out OutlinePictureCommand.PictureFrame frame, out string reason)) {
                 RhinoApp.WriteLine("OutlineClick: " + reason + ".");
                 return Result.Failure;
             }
@@ -64,24 +64,24 @@ namespace RhinoOutline {
             List<Curve> outline = new List<Curve>();
             List<byte[]> objects = null; int size = 0;
             ClickConduit feedback = new ClickConduit();
-            string baseName = string.IsNullOrEmpty(piece.Attributes.Name)
-                ? Path.GetFileNameWithoutExtension(frame.ImagePath) : piece.Attributes.Name;
+            string baseName = string.IsNullOrEmpty(rhinoObject.Attributes.Name)
+                ? Path.GetFileNameWithoutExtension(frame.ImagePath) : rhinoObject.Attributes.Name;
             doc.Objects.UnselectAll();
             doc.Views.Redraw();
             try {
                 feedback.Enabled = true;
                 while (true) {
-                    GetPoint pick1 = new GetPoint();
-                    pick1.SetCommandPrompt(clicks.Count == 0 ? "Click on the object in the picture"
+                    GetPoint getPoint = new GetPoint();
+                    getPoint.SetCommandPrompt(clicks.Count == 0 ? "Click on the object in the picture"
                         : "Click again to add more of the object. Press Enter to keep the outline");
-                    pick1.Constrain(plane, false);
-                    pick1.AcceptNothing(true);
-                    int undo = clicks.Count > 0 ? pick1.AddOption("Undo") : -1;
+                    getPoint.Constrain(plane, false);
+                    getPoint.AcceptNothing(true);
+                    int undo = clicks.Count > 0 ? getPoint.AddOption("Undo") : -1;
                     // Larger is offered only while a bigger object exists. Objects run from
                     // smallest to largest, so size stays within 0 to Count - 1.
-                    int larger = objects != null && size < objects.Count - 1 ? pick1.AddOption("Larger") : -1;
-                    int smaller = objects != null && size > 0 ? pick1.AddOption("Smaller") : -1;
-                    GetResult result = pick1.Get();
+                    int larger = objects != null && size < objects.Count - 1 ? getPoint.AddOption("Larger") : -1;
+                    int smaller = objects != null && size > 0 ? getPoint.AddOption("Smaller") : -1;
+                    GetResult result = getPoint.Get();
                     bool resegment = true;
                     if (result == GetResult.Nothing) {
                         // Enter keeps the result only when there are clicks and a non-empty
@@ -89,28 +89,28 @@ namespace RhinoOutline {
                         if (clicks.Count != 0 && outline.Count != 0) break;
                         return Result.Cancel;
                     }
-                    if (result == GetResult.Option && pick1.Option().Index == undo) {
+                    if (result == GetResult.Option && getPoint.Option().Index == undo) {
                         // Undo removes the world click and its pixel stroke together, because the
                         // two lists stay index-aligned.
                         clicks.RemoveAt(clicks.Count - 1);
                         strokes.RemoveAt(strokes.Count - 1);
                     }
-                    else if (result == GetResult.Option && (pick1.Option().Index == larger || pick1.Option().Index == smaller)) {
-                        size += pick1.Option().Index == larger ? 1 : -1;
+                    else if (result == GetResult.Option && (getPoint.Option().Index == larger || getPoint.Option().Index == smaller)) {
+                        size += getPoint.Option().Index == larger ? 1 : -1;
                         // Larger and Smaller reuse the masks already computed, and only change
                         // which one is traced.
                         resegment = false;
                     }
                     else if (result == GetResult.Point) {
-                        Point3d screen = pick1.Point();
-                        Point3d at = worldToPixel * screen;
+                        Point3d click = getPoint.Point();
+                        Point3d at = worldToPixel * click;
                         // Clicks outside the pixel bounds are rejected without changing any state,
                         // and the prompt repeats.
                         if (at.X < 0 || at.Y < 0 || at.X >= picture.Width || at.Y >= picture.Height) {
                             RhinoApp.WriteLine("OutlineClick: click inside the picture.");
                             continue;
                         }
-                        clicks.Add(screen);
+                        clicks.Add(click);
                         strokes.Add((at.X, at.Y));
                     }
                     else return Result.Cancel;
