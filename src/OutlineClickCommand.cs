@@ -153,7 +153,7 @@ namespace RhinoOutline {
             }
             // The outlines go on the Outline layer, named after the picture.
             ObjectAttributes attributes = new ObjectAttributes {
-                LayerIndex = OutlineCommand.Layer(doc, "Outline", System.Drawing.Color.FromArgb(220, 30, 40)),
+                LayerIndex = OutlineCommand.Layer(doc, OutlineCommand.OutlineLayer, System.Drawing.Color.FromArgb(220, 30, 40)),
                 Name = baseName + " outline"
             };
             foreach (Curve curve in outline)

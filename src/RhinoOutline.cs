@@ -119,13 +119,13 @@ namespace RhinoOutline
 
           if (options.Output != OutputKind.Outline)
           {
-            var attr = new ObjectAttributes { LayerIndex = OutlineCommand.Layer(doc, "Outline Trace", Color.FromArgb(90, 90, 90)), Name = name + " trace" };
+            var attr = new ObjectAttributes { LayerIndex = OutlineCommand.Layer(doc, OutlineCommand.TraceLayer, Color.FromArgb(90, 90, 90)), Name = name + " trace" };
             attr.AddToGroup(doc.Groups.Add());
             foreach (var path in paths) doc.Objects.AddCurve(path, attr);
           }
           if (options.Output != OutputKind.Trace)
           {
-            var attr = new ObjectAttributes { LayerIndex = OutlineCommand.Layer(doc, "Outline", Color.FromArgb(220, 30, 40)), Name = name + " outline" };
+            var attr = new ObjectAttributes { LayerIndex = OutlineCommand.Layer(doc, OutlineCommand.OutlineLayer, Color.FromArgb(220, 30, 40)), Name = name + " outline" };
             foreach (var outline in outlines) newObjects.Add(doc.Objects.AddCurve(outline, attr));
           }
 
