@@ -14,18 +14,18 @@ namespace RhinoOutline.Core
     public int[] Vertices;
     public double SignedArea;
     public bool IsHole => SignedArea < 0;
-    public System.Collections.Generic.List<OutlinePiece> Pieces;
+    public List<OutlinePiece> Pieces;
   }
 
   /// <summary>Even-odd point-in-polygon test over closed paths in pixel space, with the edges bucketed by pixel row.</summary>
   internal sealed class EvenOdd
   {
     private readonly double[] c;
-    private readonly System.Collections.Generic.List<int>[] rows;
+    private readonly List<int>[] rows;
     private readonly double y0;
-    private readonly System.Collections.Generic.List<int> edges;
+    private readonly List<int> edges;
 
-    public EvenOdd(double[] coords, System.Collections.Generic.List<int> pathOf)
+    public EvenOdd(double[] coords, List<int> pathOf)
     {
       c = coords;
       int n = pathOf.Count;
@@ -34,9 +34,9 @@ namespace RhinoOutline.Core
       y0 = n > 0 ? Math.Floor(lo) : 0;
       // One bucket per integer pixel row from floor(min y) to floor(max y). With y from 3.2 to 5.9
       // that gives rows 3, 4 and 5, so 3 buckets.
-      rows = new System.Collections.Generic.List<int>[n > 0 ? (int)(Math.Floor(hi) - y0) + 1 : 0];
+      rows = new List<int>[n > 0 ? (int)(Math.Floor(hi) - y0) + 1 : 0];
       int start = 0;
-      edges = new System.Collections.Generic.List<int>(2 * n);
+      edges = new List<int>(2 * n);
       for (int i = 0; i < n; i++)
       {
         // Points are grouped by path in consecutive runs, so each path's last point closes back to
@@ -52,7 +52,7 @@ namespace RhinoOutline.Core
         // An edge is listed in every row it spans, so a query only needs to scan the edges in its
         // own row.
         for (int r = r0; r <= r1; r++)
-          (rows[r] ?? (rows[r] = new System.Collections.Generic.List<int>())).Add(e);
+          (rows[r] ?? (rows[r] = new List<int>())).Add(e);
       }
     }
 

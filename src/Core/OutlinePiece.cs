@@ -1,10 +1,10 @@
 namespace RhinoOutline.Core;
 
+/// <summary>
+/// Flags and indices describing one piece of a silhouette outline.
+/// </summary>
 public struct OutlinePiece
 {
-  /// <summary>
-  /// Flags and indices describing one piece of a silhouette outline.
-  /// </summary>
   public bool IsBridge;
   public bool IsFullPath;
   public int Path;

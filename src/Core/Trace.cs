@@ -5,11 +5,11 @@ namespace RhinoOutline.Core;
 /// </summary>
 public enum TurnPolicy { Minority, Majority, Right, Black, White }
 
+/// <summary>
+/// Ways of telling the shape from its surroundings.
+/// </summary>
 public enum ShapeDetect
 {
-  /// <summary>
-  /// Ways of telling the shape from its surroundings.
-  /// </summary>
   Auto, Transparency, Background, Dark, Shadows,
   AI
 }

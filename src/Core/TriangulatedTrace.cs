@@ -9,7 +9,7 @@ namespace RhinoOutline.Core
     /// Coords holds x,y pairs; PathOf, IndexOnPath and ParamOf are indexed by point, with -1-style
     /// roles for fill points not shown here.
     /// </summary>
-    public System.Collections.Generic.List<TracePath> Paths;
+    public List<TracePath> Paths;
     public double[] Coords;
     public int PointCount => Coords.Length / 2;
     public int[] PathOf;
