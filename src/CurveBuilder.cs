@@ -43,7 +43,7 @@ namespace RhinoOutline {
             foreach (TraceSegment segment in path.Segments) {
                 Curve piece = segment.Kind != SegmentKind.Line
                     ? new BezierCurve(new[] { P(segment.P0), P(segment.P1), P(segment.P2), P(segment.P3) }).ToNurbsCurve()
-                    : (Curve)new LineCurve(P(segment.P0), P(segment.P3));
+                    : new LineCurve(P(segment.P0), P(segment.P3));
                 // Every piece gets the domain 0 to 1, so a parameter in the joined curve counts
                 // pieces. Without this, pieces of differing length would shift the parameters that
                 // ParamOf refers to.
