@@ -42,10 +42,9 @@ public class DisplayConduit {
     }
 }
 
+/// There is no view to fit, so the boxes are not kept.
 public class CalculateBoundingBoxEventArgs {
-    internal BoundingBox Box = BoundingBox.Empty;
-
-    public void IncludeBoundingBox(BoundingBox box) => Box.Union(box);
+    public void IncludeBoundingBox(BoundingBox box) { }
 }
 
 public class DrawEventArgs {

@@ -21,12 +21,9 @@ public static class RhinoApp {
 }
 
 public class RhinoDoc {
-    public RhinoDoc() {
-        Objects = new ObjectTable(this);
-        ActiveDoc = this;
-    }
+    public RhinoDoc() => Objects = new ObjectTable(this);
 
-    /// The document object prompts pick from: the one made last unless a caller sets another.
+    /// The document object prompts pick from, set by the host.
     public static RhinoDoc ActiveDoc { get; set; }
 
     public ObjectTable Objects { get; }

@@ -100,8 +100,6 @@ public struct BoundingBox {
     public static BoundingBox Empty => new BoundingBox(new Point3d(double.PositiveInfinity, double.PositiveInfinity, double.PositiveInfinity),
         new Point3d(double.NegativeInfinity, double.NegativeInfinity, double.NegativeInfinity));
 
-    public bool IsValid => Min.X <= Max.X && Min.Y <= Max.Y && Min.Z <= Max.Z;
-
     public void Union(BoundingBox other) {
         Min = new Point3d(Math.Min(Min.X, other.Min.X), Math.Min(Min.Y, other.Min.Y), Math.Min(Min.Z, other.Min.Z));
         Max = new Point3d(Math.Max(Max.X, other.Max.X), Math.Max(Max.Y, other.Max.Y), Math.Max(Max.Z, other.Max.Z));
